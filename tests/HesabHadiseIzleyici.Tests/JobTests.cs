@@ -52,7 +52,7 @@ public class JobTests
             Assert.Equal(new[] { "4732", "4738", "4720" }, rows.Select(r => r[4]));
             Assert.Equal(new[] { "Lokal qrupa əlavə edildi", "Hesab dəyişdirildi", "Hesab yaradıldı" }, rows.Select(r => r[1]));
             Assert.Equal(new[] { "Yüksək", "Aşağı", "Yüksək" }, rows.Select(r => r[5]));
-            Assert.Equal(new[] { "Administrators", "dadmin" }, rows[0].Skip(2).Take(2));
+            Assert.Equal(new[] { "Administrators|dadmin", "ksmith|dadmin", "ksmith|dadmin" }, rows.Select(r => r[2] + "|" + r[3]));
             Assert.Equal("3 hadisə · 2 yüksək ciddilik · 1 yaratma · 0 silmə", Summary(f));
             Assert.StartsWith("3 hadisə · son 30 gün · ", f.Status);
         }

@@ -156,8 +156,10 @@ Kimin nə vaxt hansı hesabı yaratdığını/dəyişdiyini izləmək üçün. T
                     }
                     else
                     {
-                        account = r.Length > 0 ? r[0] : "";
-                        by = r.Length > 5 ? r[5] : "";
+                        // The account is r[0] and the actor r[4]; 4738 puts a Dummy field first.
+                        int a = id == 4738 ? 1 : 0;
+                        account = r.Length > a ? r[a] : "";
+                        by = r.Length > a + 4 ? r[a + 4] : "";
                     }
                     // Trim removes spaces and arrows from both ends only. An arrow in the middle
                     // stays.
