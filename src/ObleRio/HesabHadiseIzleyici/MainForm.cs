@@ -89,7 +89,7 @@ Kimin nə vaxt hansı hesabı yaratdığını/dəyişdiyini izləmək üçün. T
             Status = "\"Jurnalı oxu\" Security jurnalını real oxuyur (admin lazımdır). Sınaq üçün \"Nümunə\".";
         }
 
-        private async System.Threading.Tasks.Task Scan()
+        private async Task Scan()
         {
             Cursor = Cursors.WaitCursor;
             Status = "Security jurnalı oxunur...";
