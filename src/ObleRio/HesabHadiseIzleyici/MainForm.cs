@@ -192,7 +192,7 @@ Kimin nə vaxt hansı hesabı yaratdığını/dəyişdiyini izləmək üçün. T
 
         private void LoadDemo()
         {
-            DateTime d = DateTime.Today; DateTime day = d.AddHours(9);
+            DateTime day = DateTime.Today.AddHours(9);
             _items = new List<AcctEvent>
             {
                 new AcctEvent { Time = day.AddMinutes(12),  Id = 4720, EventAz = "Hesab yaradıldı",          Account = "backdoor_svc",  By = @"SRV-1C\1cadmin", Severity = "Yüksək" },
