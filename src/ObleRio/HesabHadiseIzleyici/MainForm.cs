@@ -19,7 +19,7 @@ namespace ObleRio.HesabHadiseIzleyici
 Kimin nə vaxt hansı hesabı yaratdığını/dəyişdiyini izləmək üçün. Təzə admin hesabı yaradılması və ya administrators qrupuna əlavə şübhəli ola bilər. Security jurnalı üçün admin tələb olunur; oxuna bilməsə nümunə göstərilir.";
 
         // event id -> (az, severity)
-        private static readonly Dictionary<long, Meta> Events = new Dictionary<long, Meta>
+        private static readonly Dictionary<long, Meta> KnownEvents = new Dictionary<long, Meta>
         {
             {4720, new Meta("Hesab yaradıldı","Yüksək")},
             {4726, new Meta("Hesab silindi","Yüksək")},
@@ -139,7 +139,7 @@ Kimin nə vaxt hansı hesabı yaratdığını/dəyişdiyini izləmək üçün. T
                     // if higher bits are set.
                     long id = e.InstanceId & 0xFFFF;
                     Meta meta;
-                    if (!Events.TryGetValue(id, out meta)) continue;
+                    if (!KnownEvents.TryGetValue(id, out meta)) continue;
                     string[] r = e.ReplacementStrings ?? new string[0];
                     string account, by;
                     // In these group-membership events the member is in r[0] and the group in
@@ -182,8 +182,8 @@ Kimin nə vaxt hansı hesabı yaratdığını/dəyişdiyini izləmək üçün. T
             _grid.Rows.Clear();
             foreach (var x in _items.OrderByDescending(x => x.Time))
                 _grid.Rows.Add(x.Time.ToString("dd.MM.yyyy HH:mm"), x.EventAz, x.Account, x.By, x.Id, x.Severity);
-            // The count compares against the exact severity strings used in Events, so renaming a
-            // severity there changes this count.
+            // The count compares against the exact severity strings used in KnownEvents, so renaming
+            // a severity there changes this count.
             int high = _items.Count(x => x.Severity == "Yüksək");
             _summary.Text = string.Format("{0} hadisə · {1} yüksək ciddilik · {2} yaratma · {3} silmə",
                 _items.Count, high, _items.Count(x => x.Id == 4720), _items.Count(x => x.Id == 4726));
