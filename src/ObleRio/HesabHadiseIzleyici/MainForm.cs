@@ -110,7 +110,7 @@ Kimin nə vaxt hansı hesabı yaratdığını/dəyişdiyini izləmək üçün. T
         }
 
         /// <summary>
-        /// This returns the matching events in the last days days, newest first, with no UI access.
+        /// This returns the matching events of the last <paramref name="days"/> days, newest first, with no UI access.
         /// It throws if the Security log cannot be opened.
         /// </summary>
         private static List<AcctEvent> Read(int days)
